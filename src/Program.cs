@@ -19,10 +19,10 @@ namespace RecalVA
             string h1 = "";
             string h2 = "";
 
-            int encontrados = 1;
-            int no_encontrados = 1;
+            int encontrados = 0;
+            int no_encontrados = 0;
 
-            int recorridos = 1;
+            int recorridos = 0;
 
             //----------------------TODAS
             string SQL = "select t.id,t.car,t.start_date,t.start_time,t.end_time,tb.driver_name,tb.driver_worker_id,aa.gps_tracker_id from trips t  " +
@@ -30,7 +30,8 @@ namespace RecalVA
                        "inner join assets aa on aa.description=t.car " +
                        "where t.start_date='2025-05-21' and t.status in (5,6,7,8) and tb.driver_name='SIN INFORMACION DE UNIDAD' and t.car <>1 and t.car <> 0 ";
 
-            string connectionString = "server=db.example;port=3306;database=tracker;uid=<DB_USER>;pwd=<DB_PASSWORD>;";
+            string connectionString = Environment.GetEnvironmentVariable("RECALVA_DB") ?? "server=db.example;port=3306;database=tracker;uid=<DB_USER>;pwd=<DB_PASSWORD>;";
+            string trafilogUrl = Environment.GetEnvironmentVariable("TRAFILOG_URL") ?? "http://203.0.113.10:8082";
 
             using var conn = new MySqlConnection(connectionString);
 
@@ -50,9 +51,9 @@ namespace RecalVA
                 {
                     Console.WriteLine(" ");
                     Console.WriteLine("-----------------------------------------------------");
-                    Console.WriteLine("Registro: " + recorridos.ToString());
-
                     recorridos++;
+
+                    Console.WriteLine("Registro: " + recorridos.ToString());
 
                     int id = reader.GetInt32("id");
 
@@ -85,7 +86,7 @@ namespace RecalVA
                         //-------
 
                         using var client = new HttpClient();
-                        string url = "http://203.0.113.10:8082/api/Trafilog/getVehicleTrips?ASSET_ID=" + v_asset_id + "&DATE=" + f1 + "&START_TIME=" + h1 + "&END_TIME=" + h2;
+                        string url = trafilogUrl + "/api/Trafilog/getVehicleTrips?ASSET_ID=" + v_asset_id + "&DATE=" + f1 + "&START_TIME=" + h1 + "&END_TIME=" + h2;
                         Console.WriteLine("Trip_id: " + reader.GetInt32("id").ToString());
                         Console.WriteLine(url);
 
@@ -196,8 +197,6 @@ namespace RecalVA
                 Console.WriteLine(" ");
                 Console.WriteLine(" ");
 
-                // recorridos has already been increased past the last record read, so this prints
-                // one more than the number of records.
                 Console.WriteLine("Registros Recorridos: " + recorridos.ToString());
 
 
