@@ -9,10 +9,11 @@ string reports = app.Configuration["reports"];
 
 app.MapGet("/api/Trafilog/getVehicleTrips", (string ASSET_ID, string DATE, string START_TIME, string END_TIME) =>
 {
+    TimeSpan from = TimeSpan.Parse(START_TIME), to = TimeSpan.Parse(END_TIME);
     var locations = File.ReadLines(reports)
         .Select(line => line.Split(','))
         .Where(report => report[0] == ASSET_ID && report[1] == DATE
-            && TimeSpan.Parse(report[2]) >= TimeSpan.Parse(START_TIME) && TimeSpan.Parse(report[2]) <= TimeSpan.Parse(END_TIME))
+            && TimeSpan.Parse(report[2]) >= from && TimeSpan.Parse(report[2]) <= to)
         .Select(report => new XElement("LOCATION", new XAttribute("DRIVER_NAME", report[3]), new XAttribute("VEHICLE_NUMBER", report[4])));
     return Results.Content(new XElement("TRIPS", locations).ToString(), "application/xml");
 });
