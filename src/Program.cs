@@ -14,10 +14,10 @@ namespace RecalVA
         {
             string v_asset_id = "";
             // This date has to match the start_date literal in the query below, because the query
-            // picks the trips and f1 is the date sent to the service.
-            string f1 = "2025-05-21";
-            string h1 = "";
-            string h2 = "";
+            // picks the trips and fecha is the date sent to the service.
+            string fecha = "2025-05-21";
+            string hora_inicio = "";
+            string hora_fin = "";
 
             int encontrados = 0;
             int no_encontrados = 0;
@@ -74,19 +74,19 @@ namespace RecalVA
                     else
                     {
 
-                        h1 = reader.GetTimeSpan("start_time").ToString();
-                        h2 = reader.GetTimeSpan("end_time").ToString();
+                        hora_inicio = reader.GetTimeSpan("start_time").ToString();
+                        hora_fin = reader.GetTimeSpan("end_time").ToString();
 
                         // A TimeSpan such as 07:30:15 prints as "07:30:15", and dropping the last
                         // 3 characters sends "07:30" to the service.
-                        h1 = h1.Substring(0, h1.Length - 3); // elimina últimos 3 caracteres
-                        h2 = h2.Substring(0, h2.Length - 3); // elimina últimos 3 caracteres
+                        hora_inicio = hora_inicio.Substring(0, hora_inicio.Length - 3); // elimina últimos 3 caracteres
+                        hora_fin = hora_fin.Substring(0, hora_fin.Length - 3); // elimina últimos 3 caracteres
 
 
                         //-------
 
                         using var client = new HttpClient();
-                        string url = trafilogUrl + "/api/Trafilog/getVehicleTrips?ASSET_ID=" + v_asset_id + "&DATE=" + f1 + "&START_TIME=" + h1 + "&END_TIME=" + h2;
+                        string url = trafilogUrl + "/api/Trafilog/getVehicleTrips?ASSET_ID=" + v_asset_id + "&DATE=" + fecha + "&START_TIME=" + hora_inicio + "&END_TIME=" + hora_fin;
                         Console.WriteLine("Trip_id: " + reader.GetInt32("id").ToString());
                         Console.WriteLine(url);
 
